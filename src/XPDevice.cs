@@ -129,6 +129,10 @@ namespace Driver.Utility
                     // to single ones.
                     var xpDevice = GetCurrentDevice(dependent.Split('"')[1].Replace("\\\\", "\\"));
 
+                    // Must come before Get1284ID, because Get1284ID opens the printer through
+                    // devicePath.
+                    devicePath = xpDevice.DevicePath;
+
                     xpDevice.Status = Get1284ID().Contains("CMD:BOOT") ? XpDeviceStatus.INBOOT : XpDeviceStatus.Online;
 
                     if (XpDeviceEvent != null)

@@ -5,7 +5,8 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <unistd.h>
+#include <errno.h>
+#include <time.h>
 #include <sys/stat.h>
 
 typedef int BOOL;
@@ -133,8 +134,10 @@ void *CreateEvent(void *security, BOOL manualReset, BOOL initialState, const cha
 
 unsigned WaitForSingleObject(handle *h, unsigned milliseconds)
 {
+    struct timespec rest = { milliseconds / 1000, milliseconds % 1000 * 1000000L };
     if (invalid(h)) return 0xFFFFFFFF;
-    if (!h->signalled) usleep(milliseconds * 1000);
+    while (!h->signalled && nanosleep(&rest, &rest) != 0 && errno == EINTR)
+        ; /* Mono's signals cut the sleep short */
     if (!h->signalled) return WAIT_TIMEOUT;
     h->signalled = 0;
     return 0;
