@@ -18,10 +18,14 @@ namespace Driver.Utility.Tests
         static readonly string Bus = Environment.GetEnvironmentVariable("USB_BUS");
         readonly BlockingCollection<ValmeviaDeviceInfo> events = new BlockingCollection<ValmeviaDeviceInfo>();
         readonly List<int> progress = new List<int>();
-        readonly XPDevice xp = new XPDevice();
+        readonly XPDevice xp;
 
+        // Each test starts with an empty bus.
         public XPDeviceTests()
         {
+            foreach (var folder in Directory.GetDirectories(Bus))
+                Directory.Delete(folder, true);
+            xp = new XPDevice();
             xp.XpDeviceEvent += events.Add;
             xp.XpDeviceUpdateEvent += progress.Add;
         }
@@ -49,8 +53,6 @@ namespace Driver.Utility.Tests
         [Fact]
         public void ListPrinterListsBothVendorsWithTheirPortsAndBootMode()
         {
-            foreach (var folder in Directory.GetDirectories(Bus))
-                Directory.Delete(folder, true);
             var online = Plug("VID_2D37&PID_0001", "LA1", "MFG:X;CMD:TSPL;");
             var inBoot = Plug("VID_2D84&PID_0002", "LB2", "MFG:X;CMD:BOOT;");
             Plug("VID_1234&PID_0003", "LC3", "MFG:Y;CMD:TSPL;");
