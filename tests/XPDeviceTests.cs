@@ -31,9 +31,9 @@ namespace Driver.Utility.Tests
         }
 
         // Plugs a printer in with stubs/plug and returns its device path.
-        static string Plug(string id, string serial, string id1284, params string[] settings)
+        static string Plug(string id, string serial, int port, string id1284, params string[] settings)
         {
-            var args = new[] { "../../../../stubs/plug", id, serial, "3", "Printer " + serial, id1284 }.Concat(settings);
+            var args = new[] { "../../../../stubs/plug", id, serial, port.ToString(), "Printer " + serial, id1284 }.Concat(settings);
             using (var plug = Process.Start(new ProcessStartInfo("bash", string.Join(" ", args.Select(a => "\"" + a + "\"")))
                 { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory }))
             {
@@ -53,9 +53,9 @@ namespace Driver.Utility.Tests
         [Fact]
         public void ListPrinterListsBothVendorsWithTheirPortsAndBootMode()
         {
-            var online = Plug("VID_2D37&PID_0001", "LA1", "MFG:X;CMD:TSPL;");
-            var inBoot = Plug("VID_2D84&PID_0002", "LB2", "MFG:X;CMD:BOOT;");
-            Plug("VID_1234&PID_0003", "LC3", "MFG:Y;CMD:TSPL;");
+            var online = Plug("VID_2D37&PID_0001", "LA1", 3, "MFG:X;CMD:TSPL;");
+            var inBoot = Plug("VID_2D84&PID_0002", "LB2", 12, "MFG:X;CMD:BOOT;");
+            Plug("VID_1234&PID_0003", "LC3", 3, "MFG:Y;CMD:TSPL;");
             var xp = new XPDevice();
             var listed = new List<ValmeviaDeviceInfo>();
             xp.XpDeviceEvent += listed.Add;
@@ -66,7 +66,7 @@ namespace Driver.Utility.Tests
             var list = xp.PrinterList.OrderBy(d => d.SerialNo).ToList();
             Assert.Equal(new[] { "LA1", "LB2" }, list.Select(d => d.SerialNo));
             Assert.Equal(new[] { "Printer LA1", "Printer LB2" }, list.Select(d => d.PrinterName));
-            Assert.Equal(new[] { "USB003", "USB003" }, list.Select(d => d.UsbPortName));
+            Assert.Equal(new[] { "USB003", "USB012" }, list.Select(d => d.UsbPortName));
             Assert.Equal(new[] { "2D37", "2D84" }, list.Select(d => d.VenderID));
             Assert.Equal(new[] { "0001", "0002" }, list.Select(d => d.PID));
             Assert.Equal(new[] { online, inBoot }, list.Select(d => d.DevicePath));
@@ -76,9 +76,9 @@ namespace Driver.Utility.Tests
         [Fact]
         public void PrinterPluggedInInBootModeIsReportedAndListed()
         {
-            Plug("VID_1234&PID_0004", "PO1", "MFG:Y;CMD:TSPL;");
+            Plug("VID_1234&PID_0004", "PO1", 3, "MFG:Y;CMD:TSPL;");
             Thread.Sleep(1000);
-            var path = Plug("VID_2D84&PID_0005", "PB1", "MFG:X;CMD:BOOT;");
+            var path = Plug("VID_2D84&PID_0005", "PB1", 3, "MFG:X;CMD:BOOT;");
 
             var device = NextEvent();
 
@@ -91,7 +91,7 @@ namespace Driver.Utility.Tests
         [Fact]
         public void UnpluggedPrinterIsReportedOfflineThenLeavesTheList()
         {
-            var path = Plug("VID_2D37&PID_0006", "UN1", "MFG:X;CMD:TSPL;");
+            var path = Plug("VID_2D37&PID_0006", "UN1", 3, "MFG:X;CMD:TSPL;");
             Assert.Equal(XpDeviceStatus.Online, NextEvent().Status);
 
             Directory.Delete(Path.Combine(Bus, path.Substring(4)), true);
@@ -106,7 +106,7 @@ namespace Driver.Utility.Tests
         [Fact]
         public void SendDataSendsEveryByteInPiecesWithProgress()
         {
-            xp.devicePath = Plug("VID_2D37&PID_0007", "SD1", "MFG:X;CMD:TSPL;");
+            xp.devicePath = Plug("VID_2D37&PID_0007", "SD1", 3, "MFG:X;CMD:TSPL;");
             var data = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
 
             Assert.True(xp.SendData(data));
@@ -127,7 +127,7 @@ namespace Driver.Utility.Tests
         [Fact]
         public void InformationComesFromThePrinterSettings()
         {
-            xp.devicePath = Plug("VID_2D84&PID_0008", "IN1", "MFG:X;CMD:TSPL;", "SYSTEM/INFORMATION/MODEL=L9",
+            xp.devicePath = Plug("VID_2D84&PID_0008", "IN1", 3, "MFG:X;CMD:TSPL;", "SYSTEM/INFORMATION/MODEL=L9",
                 "SYSTEM/INFORMATION/VERSION=V1.2", "SYSTEM/INFORMATION/CHECKSUM=ABCD1234", "SYSTEM/INFORMATION/SERIAL=SN99");
 
             Assert.Equal("L9", xp.GetModelName());
@@ -139,7 +139,7 @@ namespace Driver.Utility.Tests
         [Fact]
         public void ReadDataFromASilentPrinterGivesUpAfterTwoSeconds()
         {
-            xp.devicePath = Plug("VID_2D37&PID_0009", "RD1", "MFG:X;CMD:TSPL;");
+            xp.devicePath = Plug("VID_2D37&PID_0009", "RD1", 3, "MFG:X;CMD:TSPL;");
             var watch = Stopwatch.StartNew();
 
             Assert.Equal("", xp.ReadData("endTag"));
@@ -149,7 +149,7 @@ namespace Driver.Utility.Tests
         [Fact]
         public void Get1284IDAsksThePrinterAndIsEmptyWhenItIsMissing()
         {
-            xp.devicePath = Plug("VID_2D37&PID_0010", "ID1", "MFG:X;CMD:TSPL;MDL:L10;");
+            xp.devicePath = Plug("VID_2D37&PID_0010", "ID1", 3, "MFG:X;CMD:TSPL;MDL:L10;");
             Assert.Equal("MFG:X;CMD:TSPL;MDL:L10;", xp.Get1284ID());
 
             xp.devicePath = Missing;
