@@ -14,7 +14,8 @@ namespace Driver.Utility.Tests
 {
     public class XPDeviceTests
     {
-        const string Missing = @"\\?\usb#VID_2D37&PID_0099#GONE#{28d78fad-5a12-11d1-ae5b-0000f803a8c2}";
+        const string UsbPrintGuid = "{28d78fad-5a12-11d1-ae5b-0000f803a8c2}";
+        const string Missing = @"\\?\usb#VID_2D37&PID_0099#GONE#" + UsbPrintGuid;
         static readonly string Bus = Environment.GetEnvironmentVariable("USB_BUS");
         readonly BlockingCollection<ValmeviaDeviceInfo> events = new BlockingCollection<ValmeviaDeviceInfo>();
         readonly List<int> progress = new List<int>();
@@ -40,7 +41,7 @@ namespace Driver.Utility.Tests
                 plug.WaitForExit();
                 Assert.Equal(0, plug.ExitCode);
             }
-            return @"\\?\usb#" + id + "#" + serial + "#{28d78fad-5a12-11d1-ae5b-0000f803a8c2}";
+            return @"\\?\usb#" + id + "#" + serial + "#" + UsbPrintGuid;
         }
 
         ValmeviaDeviceInfo NextEvent()
