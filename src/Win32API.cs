@@ -7,6 +7,9 @@ namespace Driver.Utility
     //kernel32 设备读写
     public static class Win32API
     {
+        //CreateFile 失败时的返回值
+        public static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
+
         [Flags]
         public enum EFileAttributes : uint
         {
@@ -49,6 +52,13 @@ namespace Driver.Utility
         public static extern bool DeviceIoControl(IntPtr hDevice, uint ioControlCode,
             byte[] inBuffer, int inBufferSize, byte[] outBuffer, int outBufferSize,
             out uint bytesReturned, IntPtr overlapped);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        public static extern bool GetOverlappedResult(IntPtr hFile, ref NativeOverlapped overlapped,
+            out int numberOfBytesTransferred, bool wait);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        public static extern bool CancelIo(IntPtr hFile);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         public static extern IntPtr CreateEvent(IntPtr eventAttributes, bool manualReset, bool initialState, string name);

@@ -76,6 +76,10 @@ namespace Driver.Utility
         /// </summary>
         public void ListPrinter()
         {
+            // The list is built afresh, so a printer listed before or added on insertion is not
+            // listed twice.
+            DeviceList.Clear();
+
             // The backslashes are escaped once for C# and once for WQL, so the pattern matches
             // USB\VID_2D37... and % matches any rest of the ID.
             string printer = "Select * From Win32_USBHub Where (DeviceID like \"USB\\\\VID_2D37%\") OR (DeviceID like \"USB\\\\VID_2D84%\")";
@@ -206,10 +210,11 @@ namespace Driver.Utility
             var path = @"SYSTEM\CurrentControlSet\Control\DeviceClasses\{28d78fad-5a12-11d1-ae5b-0000f803a8c2}\##?#USB#VID_" + VID_id + @"&PID_" + PID_id + @"#" + serialNumber + @"#{28d78fad-5a12-11d1-ae5b-0000f803a8c2}\#\Device Parameters";
             var registryKey = Registry.LocalMachine.OpenSubKey(path);
 
+            // A missing key or value gives an empty name and a port without a number.
             //获取打印机名称
-            var name = registryKey.GetValue("Port Description").ToString();
+            var name = Convert.ToString(registryKey?.GetValue("Port Description"));
             //获取端口
-            var usbPortName = string.Format("USB{0:D3}", registryKey.GetValue("Port Number"));
+            var usbPortName = string.Format("USB{0:D3}", registryKey?.GetValue("Port Number"));
 
             if (registryKey != null)
                 registryKey.Close();
@@ -245,7 +250,7 @@ namespace Driver.Utility
                     Win32API.EFileAttributes.Device,
                     IntPtr.Zero);
 
-            if (hFile != IntPtr.Zero)
+            if (hFile != Win32API.INVALID_HANDLE_VALUE)
             {
                 int writeUnit = 2048; //为了连接低端打印机,驱动程序预设的粗略大小 不超过4096
                 var bytes = new byte[writeUnit];
@@ -285,6 +290,9 @@ namespace Driver.Utility
 
                 Win32API.CloseHandle(hFile);
             }
+            // A printer that can't be opened is reported as a failed write, with -1.
+            else if (XpDeviceUpdateEvent != null)
+                XpDeviceUpdateEvent(-1);
 
             return flag;
         }
@@ -312,8 +320,10 @@ namespace Driver.Utility
                     Win32API.EFileAttributes.Device | Win32API.EFileAttributes.Overlapped,
                     IntPtr.Zero);
 
-            if (hFile != IntPtr.Zero)
+            if (hFile != Win32API.INVALID_HANDLE_VALUE)
             {
+                // readBuff stays pinned while the driver may still write into it.
+                var pinnedBuff = System.Runtime.InteropServices.GCHandle.Alloc(readBuff, System.Runtime.InteropServices.GCHandleType.Pinned);
                 var o = new System.Threading.NativeOverlapped();
                 // Auto-reset event that starts unsignaled and is signalled when each overlapped
                 // read completes.
@@ -323,12 +333,21 @@ namespace Driver.Utility
                 {
                     Win32API.ReadFile(hFile, readBuff, maxPocket, out readBytes, ref o);
 
-                    // A non-zero result means the 2-second wait timed out or failed. The loop then
-                    // stops and returns whatever has arrived, with or without endTag.
+                    // A non-zero result means the 2-second wait timed out or failed. The pending
+                    // read is then cancelled, and waited for until the driver has let go of readBuff
+                    // and o, and the loop stops and returns whatever has arrived, with or without
+                    // endTag.
                     if (Win32API.WaitForSingleObject(o.EventHandle, 2000) != 0)
+                    {
+                        Win32API.CancelIo(hFile);
+                        Win32API.GetOverlappedResult(hFile, ref o, out readBytes, true);
                         break;
+                    }
 
-                    dest += Encoding.ASCII.GetString(readBuff).Trim();
+                    // Only the bytes this read brought are taken; the rest of readBuff is left over
+                    // from earlier reads.
+                    Win32API.GetOverlappedResult(hFile, ref o, out readBytes, false);
+                    dest += Encoding.ASCII.GetString(readBuff, 0, readBytes).Trim();
 
                 } while (!dest.Contains(endTag));
 
@@ -336,9 +355,10 @@ namespace Driver.Utility
 
                 Win32API.CloseHandle(hFile);
                 Win32API.CloseHandle(o.EventHandle);
+                pinnedBuff.Free();
             }
 
-            // NUL padding from the fixed-size buffer is stripped here.
+            // NUL bytes in the reply are stripped here.
             return dest.Replace("\0", "");
         }
 
@@ -398,7 +418,7 @@ namespace Driver.Utility
                      Win32API.EFileAttributes.Device,
                      IntPtr.Zero);
 
-            if (hFile != IntPtr.Zero)
+            if (hFile != Win32API.INVALID_HANDLE_VALUE)
             {
                 uint lpBytesReturned;
                 flag = Win32API.DeviceIoControl(hFile,

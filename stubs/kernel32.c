@@ -115,6 +115,7 @@ BOOL ReadFile(handle *h, char *buffer, int count, int *read, OVERLAPPED *overlap
     if (invalid(h)) return 0;
     reply = slurp(devicefile(h, "reply", path), &size);
     *read = size < count ? size : count;
+    overlapped->internalHigh = (void *)(size_t)*read;
     if (*read > 0 && (f = fopen(path, "wb")) != NULL) {
         memcpy(buffer, reply, *read);
         fwrite(reply + *read, 1, size - *read, f);
@@ -123,6 +124,20 @@ BOOL ReadFile(handle *h, char *buffer, int count, int *read, OVERLAPPED *overlap
     }
     free(reply);
     return *read > 0;
+}
+
+/* The count that the last ReadFile on the OVERLAPPED moved */
+BOOL GetOverlappedResult(handle *h, OVERLAPPED *overlapped, int *transferred, BOOL wait)
+{
+    if (invalid(h)) return 0;
+    *transferred = (int)(size_t)overlapped->internalHigh;
+    return 1;
+}
+
+/* ReadFile here never leaves a read pending, so there is nothing to cancel */
+BOOL CancelIo(handle *h)
+{
+    return !invalid(h);
 }
 
 void *CreateEvent(void *security, BOOL manualReset, BOOL initialState, const char *name)

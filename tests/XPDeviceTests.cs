@@ -4,7 +4,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
+using Microsoft.Win32;
 using Xunit;
 
 // The tests share the stand-in bus and registry of stubs/run, so they run one at a time.
@@ -75,6 +77,20 @@ namespace Driver.Utility.Tests
         }
 
         [Fact]
+        public void ListPrinterListsAPrinterWhosePortKeyIsMissing()
+        {
+            var path = Plug("VID_2D37&PID_0011", "NK1", 3, "MFG:X;CMD:TSPL;");
+            NextEvent();
+            Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Control\DeviceClasses\" + UsbPrintGuid + @"\##?#USB#VID_2D37&PID_0011#NK1#" + UsbPrintGuid);
+            var xp = new XPDevice();
+
+            xp.ListPrinter();
+
+            Assert.Equal(path, Assert.Single(xp.PrinterList).DevicePath);
+            Assert.Equal("", xp.PrinterList[0].PrinterName);
+        }
+
+        [Fact]
         public void PrinterPluggedInInBootModeIsReportedAndListed()
         {
             Plug("VID_1234&PID_0004", "PO1", 3, "MFG:Y;CMD:TSPL;");
@@ -138,13 +154,18 @@ namespace Driver.Utility.Tests
         }
 
         [Fact]
-        public void ReadDataFromASilentPrinterGivesUpAfterTwoSeconds()
+        public void ReadDataReadsALongReplyAndGivesUpAfterTwoSecondsOfSilence()
         {
             xp.devicePath = Plug("VID_2D37&PID_0009", "RD1", 3, "MFG:X;CMD:TSPL;");
             var watch = Stopwatch.StartNew();
 
             Assert.Equal("", xp.ReadData("endTag"));
             Assert.InRange(watch.ElapsedMilliseconds, 1900, 4000);
+
+            // Read in two pieces, 1024 bytes and then 82.
+            var reply = new string('x', 1100);
+            xp.SendData(Encoding.ASCII.GetBytes("OUT \"" + reply + "\"\r\nOUT \"endTag\"\r\n"));
+            Assert.Equal(reply, xp.ReadData("endTag"));
         }
 
         [Fact]
