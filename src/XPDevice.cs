@@ -89,10 +89,8 @@ namespace Driver.Utility
                 moc = mos.Get();
             }
 
-            foreach (var o in moc)
+            foreach (var mo in moc)
             {
-                var mo = (ManagementObject)o;
-
                 var xpDevice = GetCurrentDevice(mo.GetPropertyValue("DeviceID").ToString());
 
                 // Must come before Get1284ID, because Get1284ID opens the printer through

@@ -53,14 +53,6 @@ namespace System.Management
         }
     }
 
-    public class ManagementObject : ManagementBaseObject
-    {
-        internal ManagementObject(string className, string property, object value)
-            : base(className, property, value)
-        {
-        }
-    }
-
     public class ManagementObjectCollection
     {
         internal List<ManagementBaseObject> objects;
@@ -110,7 +102,7 @@ namespace System.Management
             {
                 objects = UsbBus.DeviceIDs()
                     .Where(id => patterns.Count == 0 || patterns.Any(p => Regex.IsMatch(id, p, RegexOptions.IgnoreCase)))
-                    .Select(id => (ManagementBaseObject)new ManagementObject("Win32_USBHub", "DeviceID", id))
+                    .Select(id => new ManagementBaseObject("Win32_USBHub", "DeviceID", id))
                     .ToList()
             };
         }
