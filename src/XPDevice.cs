@@ -160,8 +160,7 @@ namespace Driver.Utility
                 var dependent = o["Dependent"] as string;
                 if (dependent.Contains("VID_2D37") || dependent.Contains("2D84"))
                 {
-                    var id = dependent.Split('"')[1].Replace("\\\\", "\\");
-                    var xpDevice = GetCurrentDevice(id);
+                    var xpDevice = GetCurrentDevice(dependent.Split('"')[1].Replace("\\\\", "\\"));
 
                     xpDevice.Status = XpDeviceStatus.Offline;
                     // Subscribers see Offline before the entry leaves PrinterList.
@@ -217,7 +216,7 @@ namespace Driver.Utility
             if (registryKey != null)
                 registryKey.Close();
 
-            var device = new ValmeviaDeviceInfo
+            return new ValmeviaDeviceInfo
             {
                 DevicePath = devicePath,
                 PID = PID_id,
@@ -226,8 +225,6 @@ namespace Driver.Utility
                 PrinterName = name,
                 UsbPortName = usbPortName
             };
-
-            return device;
         }
 
         /// <summary>
@@ -389,9 +386,7 @@ namespace Driver.Utility
             // GETSETTING$("SYSTEM","INFORMATION","MODEL") followed by OUT "endTag".
             var cmd = string.Format("OUT GETSETTING$(\"SYSTEM\",\"INFORMATION\",\"{0}\")\r\nOUT \"{1}\"\r\n\r\n", key, endCommand);
 
-            var modelData = Encoding.ASCII.GetBytes(cmd);
-
-            if (SendData(modelData))
+            if (SendData(Encoding.ASCII.GetBytes(cmd)))
                 dest = ReadData(endCommand);
 
             return dest.Trim();
