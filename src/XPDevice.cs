@@ -82,9 +82,9 @@ namespace Driver.Utility
 
             // The backslashes are escaped once for C# and once for WQL, so the pattern matches
             // USB\VID_2D37... and % matches any rest of the ID.
-            string printer = "Select * From Win32_USBHub Where (DeviceID like \"USB\\\\VID_2D37%\") OR (DeviceID like \"USB\\\\VID_2D84%\")";
+            string printerQuery = "Select * From Win32_USBHub Where (DeviceID like \"USB\\\\VID_2D37%\") OR (DeviceID like \"USB\\\\VID_2D84%\")";
             ManagementObjectCollection moc;
-            using (var mos = new ManagementObjectSearcher(printer))
+            using (var mos = new ManagementObjectSearcher(printerQuery))
             {
                 moc = mos.Get();
             }
@@ -301,9 +301,9 @@ namespace Driver.Utility
         {
             var dest = "";
 
-            const int maxPocket = 1024;
+            const int maxPacket = 1024;
 
-            var readBuff = new byte[maxPocket];
+            var readBuff = new byte[maxPacket];
 
             int readBytes = 0;
 
@@ -326,7 +326,7 @@ namespace Driver.Utility
 
                 do
                 {
-                    Win32API.ReadFile(hFile, readBuff, maxPocket, out readBytes, ref o);
+                    Win32API.ReadFile(hFile, readBuff, maxPacket, out readBytes, ref o);
 
                     // A non-zero result means the 2-second wait timed out or failed. The pending
                     // read is then cancelled, and waited for until the driver has let go of readBuff
